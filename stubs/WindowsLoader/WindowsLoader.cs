@@ -5,6 +5,8 @@
 // - Application.ExecutablePath: the program launched, not this loader;
 // - Type.GetTypeFromProgID("WScript.Shell") and Marshal.FinalReleaseComObject: the Shell below;
 // - Environment.SpecialFolder.Programs: the desktop's applications folder;
+// - Socket.ExclusiveAddressUse: Windows' meaning, where a listener may bind again while closed
+//   connections of an earlier one wait out TIME_WAIT (on Linux that takes SO_REUSEADDR);
 // - Process.Start of a .NET program: through this loader too (Mono itself starts such a child
 //   with its own runtime binary, whatever mono is first on PATH).
 // Usage: mono WindowsLoader.exe PROGRAM.exe [ARGUMENTS…] (stubs/bin/mono does this for a user's start).
@@ -12,6 +14,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -42,8 +45,11 @@ namespace GartaLix.Stubs {
             harmony.Patch(AccessTools.Method(typeof(Type), "GetTypeFromProgID", new[] { typeof(string), typeof(bool) }), new HarmonyMethod(typeof(WindowsLoader), nameof(ProgId)));
             harmony.Patch(AccessTools.Method(typeof(Marshal), "FinalReleaseComObject"), new HarmonyMethod(typeof(WindowsLoader), nameof(Release)));
             harmony.Patch(AccessTools.Method(typeof(Environment), "GetFolderPath", new[] { typeof(Environment.SpecialFolder) }), postfix: new HarmonyMethod(typeof(WindowsLoader), nameof(Folder)));
+            harmony.Patch(AccessTools.PropertySetter(typeof(Socket), "ExclusiveAddressUse"), postfix: new HarmonyMethod(typeof(WindowsLoader), nameof(Exclusive)));
             harmony.Patch(AccessTools.Method(typeof(Process), "Start", new Type[0]), new HarmonyMethod(typeof(WindowsLoader), nameof(Start)));
         }
+
+        static void Exclusive(Socket __instance) { __instance.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); }
 
         static void Start(Process __instance) {
             ProcessStartInfo info = __instance.StartInfo;
