@@ -9,6 +9,8 @@
 //   connections of an earlier one wait out TIME_WAIT (on Linux that takes SO_REUSEADDR);
 // - Process.Start of a .NET program: through this loader too (Mono itself starts such a child
 //   with its own runtime binary, whatever mono is first on PATH).
+// - Process.Start of a web address with the shell: the browser, through xdg-open (Mono's own
+//   shell execute fails here).
 // Usage: mono WindowsLoader.exe PROGRAM.exe [ARGUMENTS…] (stubs/bin/mono does this for a user's start).
 using System;
 using System.Diagnostics;
@@ -18,6 +20,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using HarmonyLib;
 
@@ -53,6 +56,12 @@ namespace GartaLix.Stubs {
 
         static void Start(Process __instance) {
             ProcessStartInfo info = __instance.StartInfo;
+            if (info.UseShellExecute && Regex.IsMatch(info.FileName, "^https?://")) {
+                info.Arguments = "\"" + info.FileName + "\"";
+                info.FileName = "xdg-open";
+                info.UseShellExecute = false;
+                return;
+            }
             if (!info.FileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || !File.Exists(info.FileName)) return;
             using (var file = File.OpenRead(info.FileName)) if (file.ReadByte() != 'M' || file.ReadByte() != 'Z') return;
             info.Arguments = "\"" + Path.GetFullPath(info.FileName) + "\" " + info.Arguments;
