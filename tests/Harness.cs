@@ -64,12 +64,12 @@ namespace GartaLix.Tests {
 
         /// <summary>
         /// Waits for an open window with a visible button of this text, clicks it on the window's
-        /// thread and returns the window's text; prefer the window whose text holds what.
+        /// thread and returns what the window says.
         /// </summary>
-        internal static string Press(string text, string what = "") {
+        internal static string Press(string text) {
             for (DateTime until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until; Thread.Sleep(100)) {
                 Form[] forms;
-                try { forms = Application.OpenForms.Cast<Form>().OrderBy(f => f.Text.Contains(what) ? 0 : 1).ToArray(); } catch (InvalidOperationException) { continue; }
+                try { forms = Application.OpenForms.Cast<Form>().ToArray(); } catch (InvalidOperationException) { continue; }
                 foreach (Form form in forms) {
                     Button button = null;
                     try { form.Invoke(new Action(() => button = Find<Button>(form, b => b.Visible && b.Enabled && b.Text.Replace("&", "") == text))); } catch (Exception) { continue; }

@@ -19,7 +19,7 @@ namespace GartaLix.PrintHelper {
         const uint RawPort = 9100;
         const string Driver = "T3224";
         // The calibration label's 12 dots a millimetre: 50 × 30 mm is 600 × 360 pixels.
-        const int dot = 12;
+        const int Dot = 12;
 
         internal static string Configure(string ip) {
             try {
@@ -75,26 +75,26 @@ namespace GartaLix.PrintHelper {
         }
 
         internal static void Test(string ip, string queue, bool swap) {
-            using (var label = new Bitmap(50 * dot, 30 * dot))
+            using (var label = new Bitmap(50 * Dot, 30 * Dot))
             using (var graphics = Graphics.FromImage(label))
             using (var font = new Font(FontFamily.GenericSansSerif, 28, GraphicsUnit.Pixel))
             using (var png = new MemoryStream()) {
                 graphics.Clear(Color.White);
                 graphics.DrawRectangle(Pens.Black, 0, 0, label.Width - 1, label.Height - 1);
                 // A tick each millimetre along the bottom and the right edge, longer each 5 and 10 mm.
-                for (int mm = 1; mm < 50; mm++) graphics.DrawLine(Pens.Black, mm * dot, label.Height, mm * dot, label.Height - Tick(mm));
-                for (int mm = 1; mm < 30; mm++) graphics.DrawLine(Pens.Black, label.Width, mm * dot, label.Width - Tick(mm), mm * dot);
+                for (int mm = 1; mm < 50; mm++) graphics.DrawLine(Pens.Black, mm * Dot, label.Height, mm * Dot, label.Height - Tick(mm));
+                for (int mm = 1; mm < 30; mm++) graphics.DrawLine(Pens.Black, label.Width, mm * Dot, label.Width - Tick(mm), mm * Dot);
                 graphics.DrawString("50 mm", font, Brushes.Black, 250, 270);
                 graphics.DrawString("30 mm", font, Brushes.Black, 470, 160);
                 // Print turns a swapped page a quarter clockwise, so its left edge feeds first.
-                graphics.FillRectangle(Brushes.Black, 0, 0, swap ? dot : label.Width, swap ? label.Height : dot);
-                graphics.DrawString("Feeds first", font, Brushes.Black, 2 * dot, 2 * dot);
+                graphics.FillRectangle(Brushes.Black, 0, 0, swap ? Dot : label.Width, swap ? label.Height : Dot);
+                graphics.DrawString("Feeds first", font, Brushes.Black, 2 * Dot, 2 * Dot);
                 label.Save(png, ImageFormat.Png);
                 Print(ip, queue, 50, 30, swap, new List<byte[]> { png.ToArray() }, "GartaLix calibration label");
             }
         }
 
-        static int Tick(int mm) { return (mm % 10 == 0 ? 5 : mm % 5 == 0 ? 3 : 2) * dot; }
+        static int Tick(int mm) { return (mm % 10 == 0 ? 5 : mm % 5 == 0 ? 3 : 2) * Dot; }
 
         internal static void ValidatePng(byte[] png, decimal width, decimal height) {
             Size size;
