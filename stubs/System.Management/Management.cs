@@ -90,7 +90,9 @@ namespace System.Management {
                     // lpinfo -m: one "ppd-name make-and-model" line for each driver CUPS has.
                     return Run("lpinfo", "-m").Select(l => l.Split(new[] { ' ' }, 2)).Where(p => p.Length == 2).Select(p => Instance(className,
                         "Name", p[1] + ",3,Windows x64", "DriverPath", p[0])).ToList();
-                case "Win32_Printer": return Run("lpstat", "-e").Select(Printer).ToList();
+                case "Win32_Printer":
+                    List<ManagementObject> ports = Ports();
+                    return Run("lpstat", "-e").Select(name => Printer(name, ports)).ToList();
             }
             throw new ManagementException(ManagementStatus.NotFound, "Not found");
         }
@@ -109,14 +111,14 @@ namespace System.Management {
 
         static string Uri(ManagementBaseObject port) { return "socket://" + port["HostAddress"] + ":" + port["PortNumber"]; }
 
-        static ManagementObject Printer(string name) {
+        static ManagementObject Printer(string name, List<ManagementObject> ports) {
             // lpoptions -p lists the queue's attributes as name=value, quoted where they hold spaces.
             var attributes = new Dictionary<string, string>();
             foreach (Match a in Regex.Matches(string.Join(" ", Run("lpoptions", "-p", name)), @"([\w-]+)=('(?:[^'\\]|\\.)*'|\S*)"))
                 attributes[a.Groups[1].Value] = a.Groups[2].Value.Trim('\'');
             Func<string, string> get = key => { string value; return attributes.TryGetValue(key, out value) ? value : ""; };
             string uri = get("device-uri");
-            var port = Ports().FirstOrDefault(p => Uri(p) == uri);
+            var port = ports.FirstOrDefault(p => Uri(p) == uri);
             string[] reasons = get("printer-state-reasons").Split(',');
             ushort error = reasons.Select(r => Regex.Replace(r, "-(error|warning|report)$", "")).Where(Errors.ContainsKey).Select(r => Errors[r]).FirstOrDefault();
             return Instance("Win32_Printer", "Name", name, "DeviceID", name, "DriverName", get("printer-make-and-model"),
@@ -130,9 +132,8 @@ namespace System.Management {
         internal static void Put(ManagementObject o) {
             if (o.ClassName == "Win32_TCPIPPrinterPort") {
                 Directory.CreateDirectory(Path.GetDirectoryName(PortsFile));
-                var lines = Ports().Where(p => (string)p["Name"] != (string)o["Name"]).Select(p => p["Name"] + "\t" + p["HostAddress"] + "\t" + p["PortNumber"]).ToList();
-                lines.Add(o["Name"] + "\t" + o["HostAddress"] + "\t" + Convert.ToUInt32(o["PortNumber"]));
-                File.WriteAllLines(PortsFile, lines);
+                var ports = Ports().Where(p => (string)p["Name"] != (string)o["Name"]).Concat(new[] { o });
+                File.WriteAllLines(PortsFile, ports.Select(p => p["Name"] + "\t" + p["HostAddress"] + "\t" + Convert.ToUInt32(p["PortNumber"])));
                 return;
             }
             if (o.ClassName != "Win32_Printer") throw new ManagementException(ManagementStatus.Failed, "Not supported");
