@@ -162,7 +162,7 @@ namespace GartaLix.PrintHelper {
   internal sealed class Bridge : IDisposable {
     internal const int Port = 17643; internal const int MaxJson = 32 * 1024 * 1024;
     readonly HelperState settings;
-    readonly TcpListener listener = new TcpListener(System.Net.IPAddress.Loopback, Port);
+    readonly TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
     readonly SemaphoreSlim clients = new SemaphoreSlim(8), submissions = new SemaphoreSlim(1);
     readonly object statusGate = new object();
     string statusText, statusKey; DateTime statusTime; volatile bool closing;
@@ -296,20 +296,20 @@ namespace GartaLix.PrintHelper {
       if (w < 1 || h < 1 || w > 65535 || h > 65535 || total > 16000000 || png[24] != 8 || (png[25] != 2 && png[25] != 6) || png[26] != 0 || png[27] != 0 || png[28] != 0) throw new RequestProblem(400, "Unsupported page image. Use an 8-bit RGB or RGBA PNG within the helper's size limit.");
       bool seenImage = false; int pos = 8;
       while (pos + 12 <= png.Length) {
-        uint size = U32(png, pos), nameValue = U32(png, pos + 4);
+        uint size = U32(png, pos), chunkType = U32(png, pos + 4);
         // Subtracting before comparing cannot overflow, because the loop condition keeps
         // png.Length - pos - 12 at zero or above.
         if (size > png.Length - pos - 12) break;
-        if (pos != 8 || nameValue != 0x49484452) {
+        if (pos != 8 || chunkType != 0x49484452) {
           // Apart from image data and the end chunk, only a few ancillary chunk types are allowed,
           // each with its one fixed data length.
-          if (nameValue != 0x49444154 && nameValue != 0x49454E44 && !((nameValue == 0x73524742 && size == 1) || (nameValue == 0x67414D41 && size == 4) || (nameValue == 0x70485973 && size == 9) || (nameValue == 0x6348524D && size == 32)))
+          if (chunkType != 0x49444154 && chunkType != 0x49454E44 && !((chunkType == 0x73524742 && size == 1) || (chunkType == 0x67414D41 && size == 4) || (chunkType == 0x70485973 && size == 9) || (chunkType == 0x6348524D && size == 32)))
             throw new RequestProblem(400, "Unsupported embedded PNG data.");
         }
-        pos += 12 + (int)size; if (nameValue == 0x49444154) seenImage = true;
+        pos += 12 + (int)size; if (chunkType == 0x49444154) seenImage = true;
         // The file must end exactly with an empty end chunk that comes after at least one
         // image-data chunk. Trailing bytes or a missing image fall through to the error below.
-        if (nameValue == 0x49454E44 && size == 0 && seenImage && pos == png.Length) return total;
+        if (chunkType == 0x49454E44 && size == 0 && seenImage && pos == png.Length) return total;
       }
       throw new RequestProblem(400, "An incomplete PNG page was received.");
     }
@@ -329,8 +329,8 @@ namespace GartaLix.PrintHelper {
       if (!Guid.TryParseExact(Text(data, "jobId", 36), "D", out jobId) || jobId == Guid.Empty) throw new RequestProblem(400, "Supply a unique job ID.");
       decimal width = Dimension(data, "widthMm"), height = Dimension(data, "heightMm");
       // An explicit null for stockMm is treated as no stock width given.
-      object stockValue; decimal? stock = data.TryGetValue("stockMm", out stockValue) && stockValue != null ? (decimal?)Dimension(data, "stockMm") : null;
-      object[] encodedPages = data.TryGetValue("pages", out stockValue) ? stockValue as object[] : null;
+      object value; decimal? stock = data.TryGetValue("stockMm", out value) && value != null ? (decimal?)Dimension(data, "stockMm") : null;
+      object[] encodedPages = data.TryGetValue("pages", out value) ? value as object[] : null;
       if (encodedPages == null || encodedPages.Length < 1 || encodedPages.Length > 500) throw new RequestProblem(400, "A job can contain 1 to 500 labels.");
       long total = 0; var pages = new List<byte[]>(encodedPages.Length);
       foreach (object pageValue in encodedPages) {

@@ -1,14 +1,10 @@
 using System;
 using System.Drawing;
-using System.IO.Pipes;
-using System.Management;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace GartaLix.PrintHelper

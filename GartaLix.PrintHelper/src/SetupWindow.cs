@@ -27,7 +27,7 @@ namespace GartaLix.PrintHelper {
             StartPosition = FormStartPosition.CenterScreen;
             AutoScaleMode = AutoScaleMode.Dpi;
             Font = new Font("Segoe UI", 9);
-            BackColor = System.Drawing.Color.White;
+            BackColor = Color.White;
             ClientSize = new Size(570, 620);
             MinimumSize = new Size(490, 450);
 
@@ -123,7 +123,7 @@ namespace GartaLix.PrintHelper {
                 settings.Revoke(); pairingCode.Clear(); feedback.Text = "All browser pairings removed.";
             }));
             feedback.AutoSize = true; feedback.MaximumSize = new Size(510, 0);
-            feedback.ForeColor = System.Drawing.Color.FromArgb(97, 21, 36);
+            feedback.ForeColor = Color.FromArgb(97, 21, 36);
             feedback.AccessibleName = "Printer setup status";
             Add(panel, ref row, feedback);
             Add(panel, ref row, Caption("Closing this window keeps printing available from the notification area."));
