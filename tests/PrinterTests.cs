@@ -64,15 +64,16 @@ namespace GartaLix.Tests {
                 helper.State.SaveConfiguration(new QueueConfig { Ip = Ip, Queue = PrinterEngine.Configure(Ip), AcrossHead = "auto" });
                 string token = helper.State.Pair(Harness.Site, helper.State.NewCode(false));
                 Assert.Equal("ready", Harness.Send("GET", "/v1/status", token: token).Body["state"]);
-                string job = "{\"jobId\":\"" + Guid.NewGuid() + "\",\"widthMm\":50,\"heightMm\":30,\"stockMm\":30,\"pages\":[";
-                var answer = Harness.Send("POST", "/v1/print", token: token, json: job + Page(500, 300) + "," + Page(500, 300) + "]}");
+                string job = "{\"jobId\":\"" + Guid.NewGuid() + "\",\"widthMm\":50,\"heightMm\":30,\"stockMm\":30,\"pages\":[", page = Page(500, 300);
+                string twoPages = job + page + "," + page + "]}";
+                var answer = Harness.Send("POST", "/v1/print", token: token, json: twoPages);
                 Assert.Equal("queued", answer.Body["state"]);
                 string received = printer.Received(1).Single();
                 Assert.Contains("%%Pages: 2", received);
                 // The 30 mm height runs across the head of a 30 mm sleeve, so the page is turned.
                 Assert.Contains("%%DocumentMedia: 30x50mm", received);
-                Assert.Equal("queued", Harness.Send("POST", "/v1/print", token: token, json: job + Page(500, 300) + "," + Page(500, 300) + "]}").Body["state"]);
-                Assert.Equal(409, Harness.Send("POST", "/v1/print", token: token, json: job + Page(500, 300) + "]}").Status);
+                Assert.Equal("queued", Harness.Send("POST", "/v1/print", token: token, json: twoPages).Body["state"]);
+                Assert.Equal(409, Harness.Send("POST", "/v1/print", token: token, json: job + page + "]}").Status);
                 Thread.Sleep(2000);
                 Assert.Single(printer.Received(1));
                 var square = Harness.Send("POST", "/v1/print", token: token, json: "{\"jobId\":\"" + Guid.NewGuid() + "\",\"widthMm\":50,\"heightMm\":30,\"stockMm\":30,\"pages\":[" + Page(300, 300) + "]}");
